@@ -385,9 +385,12 @@ namespace MotorfestSpeedometer
         private void AddOpacitySlider(NativeMenu menu, string title, int currentAlpha, Action<int> onValueChanged)
         {
             var item = new NativeSliderItem($"{title} [{(int)((currentAlpha / 255.0f) * 100)}%]", 100, (int)((currentAlpha / 255.0f) * 100));
+            int shown = item.Value;
             item.ValueChanged += (s, e) => {
-                // Rounds a slider movement to the nearest multiple of 10, so 46 becomes 50.
-                int snapped = (int)Math.Round(item.Value / 10.0f) * 10;
+                // Snaps a slider movement to the next multiple of 10 in its direction, so 46 moved
+                // up becomes 50 and 99 moved down becomes 90.
+                int snapped = item.Value > shown ? (int)Math.Ceiling(item.Value / 10.0f) * 10 : (int)Math.Floor(item.Value / 10.0f) * 10;
+                shown = snapped;
                 item.Value = snapped;
                 item.Title = $"{title} [{snapped}%]";
                 onValueChanged((int)((snapped / 100.0f) * 255.0f));
