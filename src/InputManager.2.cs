@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Windows.Forms;
 using GTA;
 using GTA.UI;
@@ -45,17 +46,25 @@ namespace MotorfestSpeedometer
             config.SetValue("Keys", "TCSKey", TCSKey);
         }
 
+        private readonly HashSet<Keys> _heldKeys = new HashSet<Keys>();
+
         /// <summary>
-        /// IsKeyPressed is true on every frame the key is held, not only on the first press.
+        /// True only on the frame a key goes down; a release forgets the key for the next press.
         /// </summary>
-        public bool IsMenuJustPressed() => Game.IsKeyPressed(MenuKey);
+        private bool IsKeyJustPressed(Keys key)
+        {
+            if (!Game.IsKeyPressed(key)) { _heldKeys.Remove(key); return false; }
+            return _heldKeys.Add(key);
+        }
+
+        public bool IsMenuJustPressed() => IsKeyJustPressed(MenuKey);
         /// <summary>
         /// Also checks the disabled-control state, so the binding still works while the game blocks
         /// that control.
         /// </summary>
         public bool IsEngineJustPressed() => Game.IsControlJustPressed(EngineControl) || Function.Call<bool>(Hash.IS_DISABLED_CONTROL_JUST_PRESSED, 1, (int)EngineControl);
-        public bool IsABSJustPressed() => Game.IsKeyPressed(ABSKey);
-        public bool IsESPJustPressed() => Game.IsKeyPressed(ESPKey);
-        public bool IsTCSJustPressed() => Game.IsKeyPressed(TCSKey);
+        public bool IsABSJustPressed() => IsKeyJustPressed(ABSKey);
+        public bool IsESPJustPressed() => IsKeyJustPressed(ESPKey);
+        public bool IsTCSJustPressed() => IsKeyJustPressed(TCSKey);
     }
 }

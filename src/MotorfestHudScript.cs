@@ -300,8 +300,8 @@ namespace MotorfestSpeedometer
         {
             var L = mfLayout;
             AddSlider(menuGlobal, "Global Scale", 300, (int)(L.globalScale * 100), v => { L.globalScale = v / 100.0f; }, isFloatModifier: true);
-            AddSlider(menuGlobal, "Offset X", 2000, (int)(L.globalOffsetX + 1000), v => { L.globalOffsetX = v - 1000; });
-            AddSlider(menuGlobal, "Offset Y", 2000, (int)(L.globalOffsetY + 1000), v => { L.globalOffsetY = v - 1000; });
+            AddSlider(menuGlobal, "Offset X", 2000, (int)(L.globalOffsetX + 1000), v => { L.globalOffsetX = v - 1000; }, false, -1000);
+            AddSlider(menuGlobal, "Offset Y", 2000, (int)(L.globalOffsetY + 1000), v => { L.globalOffsetY = v - 1000; }, false, -1000);
             AddSlider(menuGauge, "Gauge X", 1920, (int)L.gX, v => { L.gX = v; });
             AddSlider(menuGauge, "Gauge Y", 1080, (int)L.gY, v => { L.gY = v; });
             AddSlider(menuGauge, "Gauge Size", 1000, (int)L.gSize, v => { L.gSize = v; });
@@ -321,10 +321,10 @@ namespace MotorfestSpeedometer
             AddSlider(menuNeedle, "Sweep Dot Size", 1000, (int)L.arcSize, v => { L.arcSize = v; });
             // A step below 0.5 degrees is raised to 0.5, which limits how many dots the sweep arc
             // can draw.
-            AddSlider(menuNeedle, "Sweep Density (Step)", 100, (int)(L.arcStep * 10), v => { L.arcStep = Math.Max(0.5f, v / 10.0f); }, isFloatModifier: true);
+            AddSlider(menuNeedle, "Sweep Density (Step)", 100, (int)(L.arcStep * 10), v => { L.arcStep = Math.Max(0.5f, v / 10.0f); }, isFloatModifier: true, scale: 10.0f);
             AddSlider(menuNeedle, "Sweep Radius", 1000, (int)L.arcRadius, v => { L.arcRadius = v; });
-            AddSlider(menuNeedle, "Sweep Offset X", 1000, (int)(L.arcOffsetX + 500), v => { L.arcOffsetX = v - 500; });
-            AddSlider(menuNeedle, "Sweep Offset Y", 1000, (int)(L.arcOffsetY + 500), v => { L.arcOffsetY = v - 500; });
+            AddSlider(menuNeedle, "Sweep Offset X", 1000, (int)(L.arcOffsetX + 500), v => { L.arcOffsetX = v - 500; }, false, -500);
+            AddSlider(menuNeedle, "Sweep Offset Y", 1000, (int)(L.arcOffsetY + 500), v => { L.arcOffsetY = v - 500; }, false, -500);
             AddOpacitySlider(menuNeedle, "Sweep Opacity", L.arcAlpha, v => { L.arcAlpha = v; });
             AddSlider(menuText, "Speed X", 1920, (int)L.tSpeedX, v => { L.tSpeedX = v; });
             AddSlider(menuText, "Speed Y", 1080, (int)L.tSpeedY, v => { L.tSpeedY = v; });
@@ -347,13 +347,13 @@ namespace MotorfestSpeedometer
         }
 
         /// <summary>
-        /// With isFloatModifier the slider value is shown divided by 100; otherwise offset is added
+        /// With isFloatModifier the slider value is shown divided by scale; otherwise offset is added
         /// for display only, and the callback always gets the raw slider value.
         /// </summary>
-        private void AddSlider(NativeMenu menu, string title, int max, int currentValue, Action<float> onValueChanged, bool isFloatModifier = false, int offset = 0)
+        private void AddSlider(NativeMenu menu, string title, int max, int currentValue, Action<float> onValueChanged, bool isFloatModifier = false, int offset = 0, float scale = 100.0f)
         {
             // Invariant culture keeps the decimal point as "." whatever the Windows locale is.
-            string ValText(int val) => isFloatModifier ? (val / 100.0f).ToString("0.00", CultureInfo.InvariantCulture) : (val + offset).ToString();
+            string ValText(int val) => isFloatModifier ? (val / scale).ToString("0.00", CultureInfo.InvariantCulture) : (val + offset).ToString();
             var item = new NativeSliderItem($"{title} [{ValText(currentValue)}]", max, currentValue);
             item.ValueChanged += (s, e) => {
                 item.Title = $"{title} [{ValText(item.Value)}]";
@@ -368,7 +368,7 @@ namespace MotorfestSpeedometer
                 // -360 gives 0.
                 if (!string.IsNullOrEmpty(entry) && float.TryParse(entry.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed))
                 {
-                    item.Value = Math.Max(0, Math.Min(isFloatModifier ? (int)Math.Round(parsed * 100.0f) : (int)Math.Round(parsed - offset), max));
+                    item.Value = Math.Max(0, Math.Min(isFloatModifier ? (int)Math.Round(parsed * scale) : (int)Math.Round(parsed - offset), max));
                     item.Title = $"{title} [{ValText(item.Value)}]";
                     onValueChanged(item.Value);
                     _pendingIniSave = true;
@@ -505,11 +505,11 @@ namespace MotorfestSpeedometer
         /// </summary>
         private void ApplySmoothPhysics(Vehicle veh, float dt)
         {
-            if (!globalCarControl || !engineToggled) return;
+            if (!globalCarControl || !engineToggled) { _currentTorqueMult = 1.0f; veh.EngineTorqueMultiplier = 1.0f; return; }
             float responseSpeed = _targetTorqueMult < _currentTorqueMult ? 15.0f : 25.0f;
-            _currentTorqueMult += (_targetTorqueMult - _currentTorqueMult) * responseSpeed * dt;
-            _currentBrakeAssist += (_targetBrakeAssist - _currentBrakeAssist) * 8.0f * dt;
-            _currentEspDrag += (_targetEspDrag - _currentEspDrag) * 5.0f * dt;
+            _currentTorqueMult += (_targetTorqueMult - _currentTorqueMult) * Math.Min(1.0f, responseSpeed * dt);
+            _currentBrakeAssist += (_targetBrakeAssist - _currentBrakeAssist) * Math.Min(1.0f, 8.0f * dt);
+            _currentEspDrag += (_targetEspDrag - _currentEspDrag) * Math.Min(1.0f, 5.0f * dt);
             // Kept at 0.01 or more so the multiplier is never zero or negative.
             veh.EngineTorqueMultiplier = Math.Max(0.01f, _currentTorqueMult);
             var vel = veh.Velocity;
@@ -546,7 +546,7 @@ namespace MotorfestSpeedometer
             // RPM is clamped to 0–1.5, and to 0 while the engine is off, so the needle falls back
             // to its start angle.
             float targetRpm = isEngineRunning ? ClampF(rawRpm, 0f, 1.5f) : 0f;
-            s_rpmSmooth += (targetRpm - s_rpmSmooth) * 12f * dt;
+            s_rpmSmooth += (targetRpm - s_rpmSmooth) * Math.Min(1.0f, 12f * dt);
             if (!IsValid(s_rpmSmooth)) s_rpmSmooth = 0f;
             float safeRpm = Math.Max(0.0f, s_rpmSmooth);
 

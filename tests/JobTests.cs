@@ -85,6 +85,7 @@ namespace MotorfestSpeedometer.Tests
             bool tcsShown = false;
             for (int i = 0; i < 60; i++) { Tick(); tcsShown |= Names.Contains("mf_icon_tcs_active"); }
             Assert.False(tcsShown);
+            Assert.Equal(1f, car.EngineTorqueMultiplier);
             Assert.Equal(-4f, Tex("mf_arrow_ptr").Heading, 0);
             Assert.Equal(new[] { "mf_gear_n", "mf_speed_0", "mf_speed_0", "mf_speed_0" }, Names.Where(n => n.StartsWith("mf_gear") || n.StartsWith("mf_speed")));
             Key(Keys.Z);

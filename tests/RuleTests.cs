@@ -134,6 +134,14 @@ namespace MotorfestSpeedometer.Tests
             Tick(30);
             Assert.Equal(1f, car.EngineTorqueMultiplier);
             Assert.Equal(new Vector3(6, 20, 0), car.Velocity);
+            // Switched on in the menu, then off again while ESP cuts torque.
+            Host.ControlNormals[72] = 0f;
+            OpenMenu();
+            Choose("Enable Driving Assists");
+            Tick(30);
+            Assert.True(car.EngineTorqueMultiplier < 0.95f);
+            Press(GTA.Control.FrontendAccept);
+            Assert.Equal(1f, car.EngineTorqueMultiplier);
         }
 
         [Fact]
@@ -173,6 +181,19 @@ namespace MotorfestSpeedometer.Tests
             Press(GTA.Control.FrontendAccept);
             Assert.Contains("> Global Scale [3.00] 300/300", Host.Menu);
             Assert.Equal(350 * 3f, Tex("mf_bg_main").Size.Height, 2);
+        }
+
+        [Fact]
+        public void SweepSlidersShowAndTakeTheLayoutsOwnUnits()
+        {
+            OpenLayout("Needle & Sweep");
+            Assert.Contains("  Sweep Offset X [0] 500/1000", Host.Menu);
+            Select("Sweep Density");
+            Assert.Equal("> Sweep Density (Step) [1.50] 15/100", Selected);
+            Host.ReadText = () => "2";
+            Press(GTA.Control.FrontendAccept);
+            Tick(32);
+            Assert.Contains("Arc_Step=2\n", Ini.Replace("\r", ""));
         }
 
         [Fact]
