@@ -87,7 +87,7 @@ namespace MotorfestSpeedometer
         private readonly ObjectPool pool = new ObjectPool();
         private readonly InputManager inputManager = new InputManager();
         private readonly NativeMenu mainMenu = new NativeMenu("Motorfest HUD", "Settings");
-        private readonly NativeMenu themeMenu = new NativeMenu("Layout Editor", "Select Category");
+        private readonly NativeMenu layoutMenu = new NativeMenu("Layout Editor", "Select Category");
         private readonly NativeMenu menuGlobal = new NativeMenu("Layout", "Global Settings");
         private readonly NativeMenu menuGauge = new NativeMenu("Layout", "Gauge & Halftone");
         private readonly NativeMenu menuNeedle = new NativeMenu("Layout", "Needle & Sweep");
@@ -233,9 +233,9 @@ namespace MotorfestSpeedometer
         /// </summary>
         private void SetupMenus()
         {
-            pool.Add(mainMenu); pool.Add(themeMenu); pool.Add(menuGlobal); pool.Add(menuGauge); pool.Add(menuNeedle); pool.Add(menuText); pool.Add(menuIcons);
+            pool.Add(mainMenu); pool.Add(layoutMenu); pool.Add(menuGlobal); pool.Add(menuGauge); pool.Add(menuNeedle); pool.Add(menuText); pool.Add(menuIcons);
             mainMenu.Closed += (s, e) => { _pendingIniSave = true; };
-            themeMenu.Closed += (s, e) => { _pendingIniSave = true; };
+            layoutMenu.Closed += (s, e) => { _pendingIniSave = true; };
             menuGlobal.Closed += (s, e) => { _pendingIniSave = true; };
             menuGauge.Closed += (s, e) => { _pendingIniSave = true; };
             menuNeedle.Closed += (s, e) => { _pendingIniSave = true; };
@@ -250,7 +250,7 @@ namespace MotorfestSpeedometer
         /// </summary>
         private void PopulateMenus()
         {
-            mainMenu.Clear(); themeMenu.Clear(); menuGlobal.Clear(); menuGauge.Clear(); menuNeedle.Clear(); menuText.Clear(); menuIcons.Clear();
+            mainMenu.Clear(); layoutMenu.Clear(); menuGlobal.Clear(); menuGauge.Clear(); menuNeedle.Clear(); menuText.Clear(); menuIcons.Clear();
 
             var themeItem = new NativeListItem<string>("Gauge Theme", ThemeNames) { SelectedIndex = mfLayout.bgThemeIndex };
             themeItem.ItemChanged += (s, e) => { mfLayout.bgThemeIndex = themeItem.SelectedIndex; LoadThemeTexture(); _pendingIniSave = true; };
@@ -280,8 +280,8 @@ namespace MotorfestSpeedometer
             absModeItem.ItemChanged += (s, e) => { absMode = absModeItem.SelectedIndex; _pendingIniSave = true; };
             mainMenu.Add(absModeItem);
 
-            mainMenu.AddSubMenu(themeMenu);
-            themeMenu.AddSubMenu(menuGlobal); themeMenu.AddSubMenu(menuGauge); themeMenu.AddSubMenu(menuNeedle); themeMenu.AddSubMenu(menuText); themeMenu.AddSubMenu(menuIcons);
+            mainMenu.AddSubMenu(layoutMenu);
+            layoutMenu.AddSubMenu(menuGlobal); layoutMenu.AddSubMenu(menuGauge); layoutMenu.AddSubMenu(menuNeedle); layoutMenu.AddSubMenu(menuText); layoutMenu.AddSubMenu(menuIcons);
 
             BuildLayoutMenu();
 
