@@ -182,7 +182,7 @@ namespace MotorfestSpeedometer
         /// Smoothed needle and speed values carried across frames; they are reset to the live RPM
         /// when the player switches vehicles.
         /// </summary>
-        private float s_rpmSmooth = 0.0f, s_speedSmooth = 0.0f;
+        private float _rpmSmooth = 0.0f, _speedSmooth = 0.0f;
         private bool _pendingIniSave = false;
         private bool _hasCrashed = false;
         private bool _isInitialized = false;
@@ -546,16 +546,16 @@ namespace MotorfestSpeedometer
             // RPM is clamped to 0–1.5, and to 0 while the engine is off, so the needle falls back
             // to its start angle.
             float targetRpm = isEngineRunning ? ClampF(rawRpm, 0f, 1.5f) : 0f;
-            s_rpmSmooth += (targetRpm - s_rpmSmooth) * Math.Min(1.0f, 12f * dt);
-            if (!IsValid(s_rpmSmooth)) s_rpmSmooth = 0f;
-            float safeRpm = Math.Max(0.0f, s_rpmSmooth);
+            _rpmSmooth += (targetRpm - _rpmSmooth) * Math.Min(1.0f, 12f * dt);
+            if (!IsValid(_rpmSmooth)) _rpmSmooth = 0f;
+            float safeRpm = Math.Max(0.0f, _rpmSmooth);
 
             float rawSpeed = veh.Speed; if (!IsValid(rawSpeed)) rawSpeed = 0f;
             float targetUiSpeed = isEngineRunning ? (useMph ? rawSpeed * 2.236936f : rawSpeed * 3.6f) : 0.0f;
             // Fixed 15% blend per frame, not scaled by dt, so the digit response depends on frame
             // rate.
-            s_speedSmooth += (targetUiSpeed - s_speedSmooth) * 0.15f;
-            if (!IsValid(s_speedSmooth)) s_speedSmooth = 0f;
+            _speedSmooth += (targetUiSpeed - _speedSmooth) * 0.15f;
+            if (!IsValid(_speedSmooth)) _speedSmooth = 0f;
 
             // nLinearFactor shapes the sweep; below 1 it spreads low RPM. For example, 0.5^0.72 ≈
             // 0.61 of the way.
@@ -719,7 +719,7 @@ namespace MotorfestSpeedometer
         /// </summary>
         private void RenderSpeedDigits(MotorfestLayout L)
         {
-            int displaySpeed = Math.Max(0, (int)Math.Round(s_speedSmooth));
+            int displaySpeed = Math.Max(0, (int)Math.Round(_speedSmooth));
             int hundreds = (displaySpeed / 100) % 10;
             int tens = (displaySpeed / 10) % 10;
             int units = displaySpeed % 10;
@@ -971,7 +971,7 @@ namespace MotorfestSpeedometer
                     {
                         _currentTorqueMult = 1.0f; _targetTorqueMult = 1.0f; _targetBrakeAssist = 0f; _currentBrakeAssist = 0f; _targetEspDrag = 0f; _currentEspDrag = 0f;
                         lastVehicle = veh; isStarting = false;
-                        s_rpmSmooth = veh.IsEngineRunning ? veh.CurrentRPM : 0.0f;
+                        _rpmSmooth = veh.IsEngineRunning ? veh.CurrentRPM : 0.0f;
                     }
                     engineToggled = veh.IsEngineRunning;
                 }
