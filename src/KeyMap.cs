@@ -59,7 +59,7 @@ namespace MotorfestSpeedometer
             if (string.IsNullOrEmpty(input) || input.Trim().Length == 0 || input.Trim() == "0") return defaultValue;
             string cleanInput = input.Trim();
             if (KeyboardMap.TryGetValue(cleanInput, out Keys keyVal) && typeof(TEnum) == typeof(Keys)) return (TEnum)(object)keyVal;
-            if (ControllerMap.TryGetValue(cleanInput, out int xAddVal) && (typeof(TEnum) == typeof(int) || typeof(TEnum) == typeof(System.Windows.Forms.Keys))) return (TEnum)Enum.ToObject(typeof(TEnum), xAddVal);
+            if (ControllerMap.TryGetValue(cleanInput, out int controllerVal) && (typeof(TEnum) == typeof(int) || typeof(TEnum) == typeof(Keys))) return (TEnum)Enum.ToObject(typeof(TEnum), controllerVal);
             if (ControlMap.TryGetValue(cleanInput, out GTA.Control cVal) && typeof(TEnum) == typeof(GTA.Control)) return (TEnum)(object)cVal;
             // Parsing ignores case; an unknown name returns the default instead of throwing.
             try { return (TEnum)Enum.Parse(typeof(TEnum), cleanInput, true); } catch { return defaultValue; }
@@ -70,7 +70,7 @@ namespace MotorfestSpeedometer
         /// </summary>
         public static string GetKey<TEnum>(TEnum value, string defaultKeyName) where TEnum : struct
         {
-            if (typeof(TEnum) == typeof(Keys) || typeof(TEnum) == typeof(System.Windows.Forms.Keys))
+            if (typeof(TEnum) == typeof(Keys))
             {
                 Keys keysVal = (Keys)Convert.ToInt32(value);
                 foreach (var pair in KeyboardMap) if (pair.Value == keysVal) return pair.Key;
