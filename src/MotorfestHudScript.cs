@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 using System.Globalization;
-using System.Windows.Forms;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using GTA;
@@ -921,7 +919,7 @@ namespace MotorfestSpeedometer
         }
 
         // =========================================================================
-        // CORE SCRIPTING LOOP HOOK LOOP
+        // CORE SCRIPTING LOOP HOOK
         // =========================================================================
         public void OnTick(object sender, EventArgs e)
         {

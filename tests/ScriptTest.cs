@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using GTA;
 using GTA.Math;
-using MotorfestSpeedometer;
 using ScriptHost;
 using Xunit;
 
